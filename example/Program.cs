@@ -43,6 +43,8 @@ internal static class Program
         Say($"Settings in {settings}, log in {Path.Combine("BepInEx", "LogOutput.log")}:");
         foreach (string line in File.ReadAllLines(settings).Where(l => !l.StartsWith("#") && l.Contains(" = "))) Say("  " + line);
         Engine.Step(FrameSeconds);
+        Say("The log so far:");
+        foreach (string line in File.ReadAllLines(Path.Combine("BepInEx", "LogOutput.log"))) Say("  " + line);
         Say("Type a command (an empty line lists them).");
         string input;
         while ((input = System.Console.ReadLine()) != null)

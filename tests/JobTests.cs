@@ -15,6 +15,8 @@ public class JobTests : PluginTest
         string settings = File.ReadAllText(Path.Combine("BepInEx", "config", "sylero.DeathRecap.cfg"));
         Assert.Equal(10, Regex.Matches(settings, "^[^#\\[\\r\\n][^\\r\\n]* = ", RegexOptions.Multiline).Count);
         Assert.Contains("DeathRecap 1.0.12 loaded. Recap key: End", File.ReadAllText(Path.Combine("BepInEx", "LogOutput.log")));
+        Drown();
+        Assert.Contains("Killing blow", Window);
         Assert.True(Harmony.HasAnyPatches(DeathRecap.DeathRecapPlugin.Guid));
         Object.Destroy(Plugin);
         Assert.False(Harmony.HasAnyPatches(DeathRecap.DeathRecapPlugin.Guid));
@@ -47,15 +49,17 @@ public class JobTests : PluginTest
     [Fact]
     public void DeathRecapShowsWhatKilled()
     {
+        Hit(new Character("Wolf", 1), HitData.HitType.EnemyHit, blunt: 10f);
+        Run(31f);
         Hit(new Character("Greydwarf", 1), HitData.HitType.EnemyHit, blunt: 12f);
         Run(1f);
         Hit(new Character("Troll", 3), HitData.HitType.EnemyHit, blunt: 100f);
         Run(0.1f);
         string[] expected =
         {
-            "=== What killed you ===", "Killing blow: <color=#ff6b5a>Troll ★★</color> for 88 damage", "2 hits, 100 damage taken in the last 1.1 s before death",
-            "Damage by attacker", "  Troll ★★: 88 (88%)", "  Greydwarf: 12 (12%)", "  Blunt 112",
-            "  -0.1 s  Troll ★★: lost 88 of 100, health left 0/100", "  -1.1 s  Greydwarf: lost 12 of 12, health left 88/100", "[Close]",
+            "=== What killed you ===", "Killing blow: <color=#ff6b5a>Troll ★★</color> for 78 damage", "2 hits, 90 damage taken in the last 1.1 s before death",
+            "Damage by attacker", "  Troll ★★: 78 (87%)", "  Greydwarf: 12 (13%)", "  Blunt 112",
+            "  -0.1 s  Troll ★★: lost 78 of 100, health left 0/100", "  -1.1 s  Greydwarf: lost 12 of 12, health left 78/100", "[Close]",
         };
         int at = 0;
         foreach (string line in expected) Assert.True((at = Window.IndexOf(line, at)) >= 0, line + " in\n" + Window);
