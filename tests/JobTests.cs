@@ -68,16 +68,13 @@ public class JobTests : PluginTest
     [Fact]
     public void RecapKeyTellsThereIsNoDeathThenTogglesAndCloseCloses()
     {
-        Input.QueueKeyDown(KeyCode.End);
-        Run(0.1f);
+        PressRecapKey();
         Assert.Contains("[HUD TopLeft] No death recorded yet this session", Out.ToString());
         Drown();
         Assert.Contains("Killing blow", Window);
-        Input.QueueKeyDown(KeyCode.End);
-        Run(0.1f);
+        PressRecapKey();
         Assert.Equal("", Window);
-        Input.QueueKeyDown(KeyCode.End);
-        Run(0.1f);
+        PressRecapKey();
         Assert.Contains("Killing blow", Window);
         GUI.Click("Close");
         Run(0.1f);

@@ -67,6 +67,12 @@ public abstract class PluginTest : IDisposable
         Run(0.1f);
     }
 
+    protected static void PressRecapKey()
+    {
+        Input.QueueKeyDown(KeyCode.End);
+        Run(0.1f);
+    }
+
     protected static void ClickMap(float x, float z)
     {
         ZInput.pointerPosition = new Vector3(x, z, 0f);

@@ -33,12 +33,10 @@ public class RuleTests : PluginTest
         Drown();
         Assert.Equal("", Window);
         Chat.instance.m_hasFocus = true;
-        Input.QueueKeyDown(KeyCode.End);
-        Run(0.1f);
+        PressRecapKey();
         Assert.Equal("", Window);
         Chat.instance.m_hasFocus = false;
-        Input.QueueKeyDown(KeyCode.End);
-        Run(0.1f);
+        PressRecapKey();
         Assert.Contains("Killing blow", Window);
     }
 
