@@ -38,8 +38,8 @@ namespace UnityEngine
     /// <summary>Holds a scale only, which is all the plugin puts into GUI.matrix.</summary>
     public struct Matrix4x4
     {
-        public float m00, m11;
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new Matrix4x4 { m00 = s.x, m11 = s.y };
+        public float m00;
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new Matrix4x4 { m00 = s.x };
     }
 
     public struct Color
@@ -59,7 +59,7 @@ namespace UnityEngine
         public static int RoundToInt(float v) => (int)Math.Round(v, MidpointRounding.ToEven);
     }
 
-    public enum KeyCode { None, Backspace, Tab, Return, Escape, Space, Insert, Delete, Home, End, PageUp, PageDown, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
+    public enum KeyCode { None, End = 279 }
 
     public enum HideFlags { None, HideAndDontSave = 61 }
 
@@ -265,7 +265,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            matrix = new Matrix4x4 { m00 = 1f, m11 = 1f };
+            matrix = new Matrix4x4 { m00 = 1f };
             skin = new GUISkin();
             Drawn = "";
             s_click = null;
@@ -317,7 +317,7 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static Rect Window(int id, Rect rect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options)
+        public static Rect Window(int id, Rect rect, GUI.WindowFunction func, string text, GUIStyle style)
         {
             GUI.Put(string.Format(CultureInfo.InvariantCulture, "=== {0} === at {1:0},{2:0}, {3:0}x{4:0}, scale {5:0.00}",
                 text, rect.x, rect.y, rect.width, rect.height, GUI.matrix.m00));
@@ -325,18 +325,18 @@ namespace UnityEngine
             return rect;
         }
 
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Put(text);
+        public static void Label(string text, GUIStyle style) => GUI.Put(text);
 
-        public static bool Button(string text, params GUILayoutOption[] options)
+        public static bool Button(string text, GUILayoutOption option)
         {
             GUI.Put("[" + text + "]");
             return GUI.Clicked(text);
         }
 
         public static void Space(float pixels) { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) => GUI.BeginRow();
+        public static void BeginHorizontal() => GUI.BeginRow();
         public static void EndHorizontal() => GUI.EndRow();
-        public static Vector2 BeginScrollView(Vector2 scroll, params GUILayoutOption[] options) => scroll;
+        public static Vector2 BeginScrollView(Vector2 scroll, GUILayoutOption option) => scroll;
         public static void EndScrollView() { }
         public static GUILayoutOption Width(float width) => new GUILayoutOption();
         public static GUILayoutOption Height(float height) => new GUILayoutOption();
