@@ -10,7 +10,7 @@ using UnityEngine;
 namespace DeathRecap
 {
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("org.bepinex.plugins.targetportal", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PortalGraves.TargetPortalGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class DeathRecapPlugin : BaseUnityPlugin
     {
         public const string Guid = "sylero.DeathRecap";
@@ -93,7 +93,7 @@ namespace DeathRecap
             _harmony.PatchAll(typeof(GravePatches));
             _harmony.PatchAll(typeof(PortalGraves));
             FileLog.Info(Logger, $"{Name} {Version} loaded. Recap key: {RecapKey.Value}");
-            Logger.LogInfo("DeathRecap " + Version + " loaded (details in LogOutput.log).");
+            Logger.LogInfo(Name + " " + Version + " loaded (details in LogOutput.log).");
         }
 
         private void OnDestroy() => _harmony?.UnpatchSelf();

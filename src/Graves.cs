@@ -130,7 +130,7 @@ namespace DeathRecap
             if (Time.time < s_nextScan || ZDOMan.instance == null) return;
             // The iterative lookup is resumed only on every fourth frame, so the search is spread
             // out.
-            if (Time.frameCount % 4 != 0) return; // the look is spread over every fourth frame
+            if (Time.frameCount % ScanEvery != 0) return;
             // Returns false until every object has been examined; s_found and s_scanIndex carry
             // the partial result between frames.
             if (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(TombstonePrefab, s_found, ref s_scanIndex)) return; // not all examined yet
