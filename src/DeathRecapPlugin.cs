@@ -390,8 +390,7 @@ namespace DeathRecap
                     Add(totals, "Fire", burning);
                     Add(totals, "Poison", poison);
                     Add(totals, "Spirit", spirit);
-                    float other = e.Types.m_damage;
-                    Add(totals, "Other", other);
+                    Add(totals, "Other", e.Types.m_damage);
                     // These two sums feed only the log line below. burningShown is the tick damage
                     // that was counted, and burningCut is the part skipped as already counted.
                     burningShown += burning + poison + spirit;
@@ -557,20 +556,19 @@ namespace DeathRecap
         // minimum-size window on a very low resolution.
         private static float FitScale(float scale, Rect window)
         {
-            float s = scale;
             if (window.width > 1f)
             {
                 // For example, a window 660 wide on a screen 1280 wide caps the scale at about
                 // 1.94, even when Scale is set to 2.5.
-                s = Mathf.Min(s, Screen.width / window.width);
+                scale = Mathf.Min(scale, Screen.width / window.width);
             }
 
             if (window.height > 1f)
             {
-                s = Mathf.Min(s, Screen.height / window.height);
+                scale = Mathf.Min(scale, Screen.height / window.height);
             }
 
-            return Mathf.Max(0.3f, s);
+            return Mathf.Max(0.3f, scale);
         }
 
         // A window whose remembered place is off screen (a lower resolution than it was moved on) comes up inside what there is
@@ -613,40 +611,38 @@ namespace DeathRecap
                 _rich = new GUIStyle(GUI.skin.label) { richText = true, wordWrap = true };
             }
 
-            GUIStyle bold = _bold, rich = _rich;
-
             if (r.Hits.Count == 0)
             {
-                GUILayout.Label("No damage was recorded before this death (for example, it came from a console command or a mod).", rich);
+                GUILayout.Label("No damage was recorded before this death (for example, it came from a console command or a mod).", _rich);
             }
             else
             {
                 // Hits are newest first, so the first entry is the killing blow.
                 HitEntry killer = r.Hits[0];
-                GUILayout.Label($"Killing blow: <color=#ff6b5a>{Esc(killer.Source)}</color> for {killer.Taken:0} damage", bold);
+                GUILayout.Label($"Killing blow: <color=#ff6b5a>{Esc(killer.Source)}</color> for {killer.Taken:0} damage", _bold);
 
                 // The span is measured from the oldest recorded hit up to the death, not over the
                 // whole configured window.
                 float span = r.DeathTime - r.Hits[r.Hits.Count - 1].Time;
                 float total = r.Hits.Sum(h => h.Taken);
-                GUILayout.Label($"{r.Hits.Count} {(r.Hits.Count == 1 ? "hit" : "hits")}, {total:0} damage taken in the last {span:0.0} s before death", rich);
+                GUILayout.Label($"{r.Hits.Count} {(r.Hits.Count == 1 ? "hit" : "hits")}, {total:0} damage taken in the last {span:0.0} s before death", _rich);
 
                 GUILayout.Space(6);
-                GUILayout.Label("Damage by attacker", bold);
+                GUILayout.Label("Damage by attacker", _bold);
                 foreach (var kv in r.ByAttacker.Take(8))
                 {
-                    GUILayout.Label($"  {Esc(kv.Key)}: {kv.Value:0} ({(total > 0 ? kv.Value / total * 100f : 0f):0}%)", rich);
+                    GUILayout.Label($"  {Esc(kv.Key)}: {kv.Value:0} ({(total > 0 ? kv.Value / total * 100f : 0f):0}%)", _rich);
                 }
 
                 if (r.ByType.Count > 0)
                 {
                     GUILayout.Space(6);
-                    GUILayout.Label("Damage by type (before armour and resistances)", bold);
-                    GUILayout.Label("  " + string.Join(", ", r.ByType.Select(kv => $"{kv.Key} {kv.Value:0}")), rich);
+                    GUILayout.Label("Damage by type (before armour and resistances)", _bold);
+                    GUILayout.Label("  " + string.Join(", ", r.ByType.Select(kv => $"{kv.Key} {kv.Value:0}")), _rich);
                 }
 
                 GUILayout.Space(6);
-                GUILayout.Label("Hits, newest first", bold);
+                GUILayout.Label("Hits, newest first", _bold);
                 _scroll = GUILayout.BeginScrollView(_scroll, GUILayout.Height(200));
                 foreach (HitEntry h in r.Hits.Take(MaxLines.Value))
                 {
@@ -663,14 +659,14 @@ namespace DeathRecap
                         lost += (lost.Length > 0 ? ", " : "") + $"+{h.Dot:0} {h.DotKinds} over time";
                     }
 
-                    GUILayout.Label($"  -{ago:0.0} s  {Esc(h.Source)}: {lost}, health left {Mathf.Max(0f, h.HealthAfter):0}/{h.MaxHealth:0}", rich);
+                    GUILayout.Label($"  -{ago:0.0} s  {Esc(h.Source)}: {lost}, health left {Mathf.Max(0f, h.HealthAfter):0}/{h.MaxHealth:0}", _rich);
                 }
                 GUILayout.EndScrollView();
             }
 
             GUILayout.Space(6);
             GUILayout.BeginHorizontal();
-            GUILayout.Label($"{RecapKey.Value} closes this and opens it again later.", rich);
+            GUILayout.Label($"{RecapKey.Value} closes this and opens it again later.", _rich);
             if (GUILayout.Button("Close", GUILayout.Width(90)))
             {
                 _show = false;
