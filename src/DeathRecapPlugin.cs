@@ -368,8 +368,8 @@ namespace DeathRecap
             // Each flag turns true once an older non-tick hit carried that kind. Ticks after it
             // then add nothing for that kind, because the paired hit's raw types already include
             // its over-time damage. So the loop must run oldest first.
-            bool paired = false, pairedPoison = false, pairedSpirit = false;
-            float burningShown = 0f, burningCut = 0f;
+            bool pairedFire = false, pairedPoison = false, pairedSpirit = false;
+            float dotFromTicks = 0f, dotCut = 0f;
             int tickShown = 0;
             // Hits are newest first, so walking backwards visits them oldest first, which the
             // flags above depend on.
@@ -384,17 +384,17 @@ namespace DeathRecap
                 if (e.Tick)
                 {
                     tickShown++;
-                    float burning = paired ? 0f : e.Types.m_fire;
+                    float fire = pairedFire ? 0f : e.Types.m_fire;
                     float poison = pairedPoison ? 0f : e.Types.m_poison;
                     float spirit = pairedSpirit ? 0f : e.Types.m_spirit;
-                    Add(totals, "Fire", burning);
+                    Add(totals, "Fire", fire);
                     Add(totals, "Poison", poison);
                     Add(totals, "Spirit", spirit);
                     Add(totals, "Other", e.Types.m_damage);
-                    // These two sums feed only the log line below. burningShown is the tick damage
-                    // that was counted, and burningCut is the part skipped as already counted.
-                    burningShown += burning + poison + spirit;
-                    burningCut += e.Types.m_fire + e.Types.m_poison + e.Types.m_spirit - burning - poison - spirit;
+                    // These two sums feed only the log line below. dotFromTicks is the tick damage
+                    // that was counted, and dotCut is the part skipped as already counted.
+                    dotFromTicks += fire + poison + spirit;
+                    dotCut += e.Types.m_fire + e.Types.m_poison + e.Types.m_spirit - fire - poison - spirit;
                 }
                 else
                 {
@@ -407,7 +407,7 @@ namespace DeathRecap
                     Add(totals, "Poison", e.Types.m_poison);
                     Add(totals, "Spirit", e.Types.m_spirit);
                     Add(totals, "Other", e.Types.m_damage);
-                    paired |= e.Types.m_fire > 0.05f;
+                    pairedFire |= e.Types.m_fire > 0.05f;
                     pairedPoison |= e.Types.m_poison > 0.05f;
                     pairedSpirit |= e.Types.m_spirit > 0.05f;
                 }
@@ -420,10 +420,10 @@ namespace DeathRecap
             if (s_recapLogs < 5)
             {
                 s_recapLogs++;
-                float shownFire = hits.Where(h => !h.Tick).Sum(h => h.Dot);
+                float dotFromHits = hits.Where(h => !h.Tick).Sum(h => h.Dot);
                 Logger.LogInfo($"Recap: {hits.Count} hits in {HistorySeconds.Value:0} s, {tickShown} of them Burning/Poison ticks " +
-                    $"({hits.Where(h => h.Tick).Sum(h => h.Taken):0} health). Fire/poison/spirit by type: {shownFire:0} from the hits that carried it, " +
-                    $"{burningShown:0} from ticks whose hit is older, {burningCut:0} in ticks not counted again. " +
+                    $"({hits.Where(h => h.Tick).Sum(h => h.Taken):0} health). Fire/poison/spirit by type: {dotFromHits:0} from the hits that carried it, " +
+                    $"{dotFromTicks:0} from ticks whose hit is older, {dotCut:0} in ticks not counted again. " +
                     $"Ticks named after their attacker: {hits.Count(h => h.Tick && h.Source != "Burning" && h.Source != "Poison")}.");
             }
 
