@@ -373,7 +373,7 @@ namespace DeathRecap
             int tickShown = 0;
             // Hits are newest first, so walking backwards visits them oldest first, which the
             // flags above depend on.
-            for (int i = hits.Count - 1; i >= 0; i--) // oldest first
+            for (int i = hits.Count - 1; i >= 0; i--)
             {
                 HitEntry e = hits[i];
                 if (!e.HasTypes)

@@ -133,7 +133,7 @@ namespace DeathRecap
             if (Time.frameCount % ScanEvery != 0) return;
             // Returns false until every object has been examined; s_found and s_scanIndex carry
             // the partial result between frames.
-            if (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(TombstonePrefab, s_found, ref s_scanIndex)) return; // not all examined yet
+            if (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(TombstonePrefab, s_found, ref s_scanIndex)) return;
 
             var list = new List<Grave>();
             var seen = new HashSet<ZDOID>();
@@ -155,7 +155,6 @@ namespace DeathRecap
             s_found.Clear(); s_scanIndex = 0; s_nextScan = Time.time + RescanPause;
             // Sorting by id keeps the signature independent of the order the search found them in.
             list.Sort((a, b) => a.Id.CompareTo(b.Id));
-            // positions at 4 m are good enough for the signature
             var sb = new StringBuilder();
             // Positions are divided by 4 and rounded, so movement under about 2 m makes no new
             // broadcast; x 10.9 and 9.1 both give 2.

@@ -349,7 +349,7 @@ namespace DeathRecap
                 }
                 // One unit up so the player lands on top of the grave rather than inside the
                 // ground.
-                Vector3 dest = g.Pos + Vector3.up; // a little above the grave
+                Vector3 dest = g.Pos + Vector3.up;
                 // Zeroing the click time keeps the game from reading this click as half of a
                 // double click.
                 if (LeftClickTime != null) LeftClickTime(__instance) = 0f;
