@@ -6,6 +6,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using Splatform;
 using UnityEngine;
 
 namespace DeathRecap
@@ -253,14 +254,14 @@ namespace DeathRecap
                 // A host grave within 10 m (XZ only) of the local death spot counts as the
                 // confirmed fresh grave, so the fallback pin isn't drawn twice.
                 if (own && fallback && Utils.DistanceXZ(grave.Pos, s_freshGrave) < 10f) confirmedFresh = true;
-                Minimap.PinData pin = map.AddPin(grave.Pos, (Minimap.PinType)s_pinType, own ? "Your grave" : Graves.Label(grave), false, false, 0L, default(Splatform.PlatformUserID));
+                Minimap.PinData pin = map.AddPin(grave.Pos, (Minimap.PinType)s_pinType, own ? "Your grave" : Graves.Label(grave), false, false, 0L, default(PlatformUserID));
                 if (pin != null) s_pins[pin] = grave;
             }
             if (fallback && !confirmedFresh)
             {
                 // This client's own grave is not in the host's list yet: draw it where the death happened.
                 Graves.Grave own = new Graves.Grave { Pos = s_freshGrave, Name = "", Owner = mine };
-                Minimap.PinData pin = map.AddPin(own.Pos, (Minimap.PinType)s_pinType, "Your grave", false, false, 0L, default(Splatform.PlatformUserID));
+                Minimap.PinData pin = map.AddPin(own.Pos, (Minimap.PinType)s_pinType, "Your grave", false, false, 0L, default(PlatformUserID));
                 if (pin != null) { s_pins[pin] = own; mineCount++; s_freshShown = true; }
                 Note(string.Format("your grave from {0:0} s ago isn't in the host's list yet: pinned where you died.", Time.time - s_freshAt), false);
             }
